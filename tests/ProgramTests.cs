@@ -73,9 +73,12 @@ namespace FromBriralix.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void AFailingStatementIsRetriedLoggedOnceOnItsTenthFailureAndReturnsOnceItRuns(bool query)
+        public void AFailingStatementIsRetriedLoggedOnItsTenthFailureAndReturnsOnceItRuns(bool query)
         {
-            var sql = query ? "select * from missingquery" : "delete from missingstatement";
+            var tries = query ? "queried" : "executed";
+            Program.ExecuteSQL("create table " + tries + " (logged ntext)");
+            // Each try notes how many rows eventlog holds, then fails on the missing table.
+            var sql = "insert into " + tries + " (logged) select count(*) from eventlog; " + (query ? "select * from " : "delete from ") + "missing" + tries;
             var call = Task.Run(() => { if (query) Program.GetDataTable(sql); else Program.ExecuteSQL(sql); });
             string[] Logged() => Program.GetDataTable("select [event] from eventlog").Select()
                 .Select(r => (string)r["event"]).Where(e => e.Contains("\r\n" + sql + "\r\n")).ToArray();
@@ -84,8 +87,9 @@ namespace FromBriralix.Tests
             Assert.False(call.Wait(1000));
             var logged = Assert.Single(Logged());
             Assert.StartsWith("err: ", logged);
-            Assert.Contains("no such table: " + sql.Split(' ').Last(), logged);
-            Program.ExecuteSQL("create table " + sql.Split(' ').Last() + " (a ntext)");
+            Assert.Contains("no such table: missing" + tries, logged);
+            Assert.Equal("10", Program.GetDataTable("select count(*) from " + tries + " where logged = (select min(logged) from " + tries + ")").Rows[0][0]);
+            Program.ExecuteSQL("create table missing" + tries + " (a ntext)");
             Assert.True(call.Wait(10000));
         }
 
