@@ -91,14 +91,13 @@ namespace FromBriralix
             ExecuteSQL(sql, parameters);
         }
         /// <summary>
-        /// Retries without end until the query succeeds. Only the tenth failure is logged; after
-        /// that trycounter goes below zero, so later failures are retried without being logged.
+        /// Tries the query up to ten times. The tenth failure is logged and its exception thrown.
         /// </summary>
         public static System.Data.DataTable GetDataTable(string sql)
         {
             var trycounter = 10;
             var exception = new Exception("none");
-            while (true)
+            while (trycounter > 0)
             {
                 trycounter--;
                 try
@@ -146,6 +145,7 @@ namespace FromBriralix
                     exception = e;
                 }
             }
+            throw exception;
         }
         public static void ExecuteSQL(string sql)
         {
@@ -159,7 +159,7 @@ namespace FromBriralix
         {
             var trycounter = 10;
             var exception = new Exception("none");
-            while (true)
+            while (trycounter > 0)
             {
                 trycounter--;
                 try
@@ -201,6 +201,7 @@ namespace FromBriralix
                     exception = e;
                 }
             }
+            throw exception;
         }
     }
 }

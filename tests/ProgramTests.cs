@@ -73,24 +73,20 @@ namespace FromBriralix.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void AFailingStatementIsRetriedLoggedOnItsTenthFailureAndReturnsOnceItRuns(bool query)
+        public void AFailingStatementIsTriedTenTimesThenLoggedAndThrown(bool query)
         {
             var tries = query ? "queried" : "executed";
             Program.ExecuteSQL("create table " + tries + " (logged ntext)");
             // Each try notes how many rows eventlog holds, then fails on the missing table.
             var sql = "insert into " + tries + " (logged) select count(*) from eventlog; " + (query ? "select * from " : "delete from ") + "missing" + tries;
             var call = Task.Run(() => { if (query) Program.GetDataTable(sql); else Program.ExecuteSQL(sql); });
-            string[] Logged() => Program.GetDataTable("select [event] from eventlog").Select()
-                .Select(r => (string)r["event"]).Where(e => e.Contains("\r\n" + sql + "\r\n")).ToArray();
-            while (Logged().Length == 0)
-                Thread.Sleep(100);
-            Assert.False(call.Wait(1000));
-            var logged = Assert.Single(Logged());
-            Assert.StartsWith("err: ", logged);
-            Assert.Contains("no such table: missing" + tries, logged);
-            Assert.Equal("10", Program.GetDataTable("select count(*) from " + tries + " where logged = (select min(logged) from " + tries + ")").Rows[0][0]);
-            Program.ExecuteSQL("create table missing" + tries + " (a ntext)");
-            Assert.True(call.Wait(10000));
+            var thrown = Assert.Throws<AggregateException>(() => call.Wait(10000)).InnerException;
+            Assert.Contains("no such table: missing" + tries, thrown.Message);
+            var logged = Assert.Single(Program.GetDataTable("select [event] from eventlog").Select()
+                .Select(r => (string)r["event"]).Where(e => e.Contains("\r\n" + sql + "\r\n")));
+            Assert.StartsWith("err: " + thrown.Message, logged);
+            // All ten tries ran before the log row was written, and none after it.
+            Assert.Equal(new object[] { "10" }, Program.GetDataTable("select count(*) from " + tries + " group by logged").Select().Select(r => r[0]));
         }
 
         [Theory]
