@@ -93,7 +93,7 @@ namespace FromBriralix
         /// <summary>
         /// Tries the query up to ten times. The tenth failure is logged and its exception thrown.
         /// </summary>
-        public static System.Data.DataTable GetDataTable(string sql)
+        public static DataTable GetDataTable(string sql)
         {
             var trycounter = 10;
             var exception = new Exception("none");
@@ -115,7 +115,7 @@ namespace FromBriralix
 
                             using (var sqlDataReader = cmd.ExecuteReader())
                             {
-                                var dataTable = new System.Data.DataTable();
+                                var dataTable = new DataTable();
                                 dataTable.Load(sqlDataReader);
                                 conn.Close();
                                 return dataTable;
